@@ -1,0 +1,8 @@
+namespace SolteVex
+{
+    using System.Windows;
+
+    public partial class App : Application
+    {
+    }
+}
