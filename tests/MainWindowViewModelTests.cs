@@ -47,8 +47,8 @@ namespace SolteVex.Tests
         [Fact]
         public void WmiValuesBecomeOneEntryPerUsbDevice()
         {
-            var device = DeviceDetection.ToInfo(@"USB\VID_0BDA&PID_8153\000001", "Realtek USB GbE", "rtux64w10", [@"USB\VID_0BDA&PID_8153&REV_3000", @"USB\VID_0BDA&PID_8153"]);
-            Assert.Equal(new PnPEntityInfo(@"USB\VID_0BDA&PID_8153\000001", "Realtek USB GbE", 0x0BDA, 0x8153, "rtux64w10", "3000"), device);
+            var device = DeviceDetection.ToInfo(@"USB\VID_0BDA&PID_8153\1", "USB 10/100/1000 LAN", "rtux64w10", [@"USB\VID_0BDA&PID_8153&REV_3000", @"USB\VID_0BDA&PID_8153"]);
+            Assert.Equal(Adapter("3000"), device);
 
             Assert.Null(DeviceDetection.ToInfo(@"USB\VID_0BDA&PID_8153&MI_00\6&1", "Interface", null, [@"USB\VID_0BDA&PID_8153&REV_3000&MI_00", @"USB\VID_0BDA&PID_8153&MI_00"]));
             Assert.Null(DeviceDetection.ToInfo(@"ACPI\PNP0C0A\1", "Battery", null, [@"ACPI\PNP0C0A"]));
