@@ -1,5 +1,6 @@
 namespace SolteVex.Tests
 {
+    using Nito.AsyncEx;
     using SolteVex.ViewModels;
     using SolteVex.Views;
     using Xunit;
@@ -32,6 +33,25 @@ namespace SolteVex.Tests
             Assert.Equal(100, this.viewModel.Progress);
             Assert.Equal("3102", this.viewModel.Device!.Version);
             Assert.Equal("3102\n", File.ReadAllText(EFUSE));
+        }
+
+        [Fact]
+        public void AdapterDroppingOffDuringTheWriteKeepsTheResult()
+        {
+            File.WriteAllText(EFUSE, "3000\n");
+
+            // On one thread, as under the window's dispatcher: the reset drops the adapter while
+            // the tool still runs.
+            AsyncContext.Run(async () =>
+            {
+                await PlugAsync(this.viewModel, Adapter("3000"));
+                var start = this.viewModel.StartButtonPressedCommand.ExecuteAsync(null);
+                await PlugAsync(this.viewModel);
+                await start;
+            });
+
+            Assert.Equal(MainViewStage.SUCCESS, this.viewModel.Stage);
+            Assert.Equal("3102", this.viewModel.Device!.Version);
         }
 
         [Fact]

@@ -123,6 +123,9 @@ namespace SolteVex.ViewModels
 
         private async Task UpdateDevice()
         {
+            // The adapter this run is for: a list change during the tool run may replace or clear
+            // Device.
+            var device = this.Device;
             try
             {
                 // Any device change runs this method, so programming starts only while started and
@@ -132,7 +135,7 @@ namespace SolteVex.ViewModels
                     this.Stage = MainViewStage.WAIT_FOR_START;
                     return;
                 }
-                else if (this.Device == null)
+                else if (device == null)
                 {
                     return;
                 }
@@ -140,7 +143,7 @@ namespace SolteVex.ViewModels
                 this.Stage = MainViewStage.UPDATING;
                 // A device that already reports the target revision is not written again. This is
                 // what ends the loop after the reset re-enumerates it with the new value.
-                if (this.Device?.Version == TARGET_BCDID)
+                if (device.Version == TARGET_BCDID)
                 {
                     // Device BCDID has been updated. Complete.
                     this.Error = null;
@@ -149,7 +152,7 @@ namespace SolteVex.ViewModels
                     return;
                 }
 
-                // Only stdout is read, with a 5000 ms limit on the wait for exit. /hdrst follows
+                // Only stdout is read, with a 5000 ms limit on the read and the exit. /hdrst follows
                 // the write, so the adapter is expected to drop off and re-enumerate, which fires
                 // OnDeviceListChanged again.
                 var message = await RunProgramAsync(AppDomain.CurrentDomain.BaseDirectory + "/Tools/WIN_USB_PGTOOL_v2.0.13/x64/RTUNicPG64.exe", "/efuse /bcddev " + TARGET_BCDID + " /hdrst", 5000);
@@ -158,7 +161,7 @@ namespace SolteVex.ViewModels
                 // below.
                 if (message.Contains("Write BCD_DEVICE Successfully."))
                 {
-                    this.Device = new PnPEntityInfo(this.Device.DeviceID, this.Device.Name, this.Device.VendorID, this.Device.ProductID, this.Device.Service, TARGET_BCDID);
+                    this.Device = new PnPEntityInfo(device.DeviceID, device.Name, device.VendorID, device.ProductID, device.Service, TARGET_BCDID);
                     this.Error = null;
                     this.Stage = MainViewStage.SUCCESS;
                     this.Progress = 100;
@@ -171,7 +174,7 @@ namespace SolteVex.ViewModels
             {
                 // Device is replaced with a copy whose version reads "Failed", so the view shows
                 // the failure against this adapter.
-                this.Device = new PnPEntityInfo(this.Device.DeviceID, this.Device.Name, this.Device.VendorID, this.Device.ProductID, this.Device.Service, "Failed");
+                this.Device = new PnPEntityInfo(device!.DeviceID, device.Name, device.VendorID, device.ProductID, device.Service, "Failed");
                 this.Stage = MainViewStage.FAILURE;
                 this.Error = ex;
             }
@@ -180,7 +183,7 @@ namespace SolteVex.ViewModels
         private static async Task<string> RunProgramAsync(string programPath, string args, int timeoutMillis = 5000)
         {
             var exeFile = new FileInfo(programPath);
-            var process = new Process
+            using var process = new Process
             {
                 StartInfo = new ProcessStartInfo
                 {
@@ -197,13 +200,12 @@ namespace SolteVex.ViewModels
             process.Start();
             try
             {
-                // Grab output
-                var output = await process.StandardOutput.ReadToEndAsync();
+                // Wait for output and exit or this timeout
+                using var cancalToken = new CancellationTokenSource(TimeSpan.FromMilliseconds(timeoutMillis));
+                // The timeout starts before the output is read, so a tool that stalls without
+                // closing its output is stopped too.
+                var output = await process.StandardOutput.ReadToEndAsync().WaitAsync(cancalToken.Token);
 
-                // Wait for exit or this timeout
-                var cancalToken = new CancellationTokenSource(TimeSpan.FromMilliseconds(timeoutMillis));
-                // The output is read to its end before this wait starts, so the timeout covers
-                // only the wait for the process to exit.
                 await process.WaitForExitAsync(cancalToken.Token);
 
                 // Close
