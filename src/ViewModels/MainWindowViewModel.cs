@@ -201,12 +201,12 @@ namespace SolteVex.ViewModels
             try
             {
                 // Wait for output and exit or this timeout
-                using var cancalToken = new CancellationTokenSource(TimeSpan.FromMilliseconds(timeoutMillis));
+                using var cancelToken = new CancellationTokenSource(TimeSpan.FromMilliseconds(timeoutMillis));
                 // The timeout starts before the output is read, so a tool that stalls without
                 // closing its output is stopped too.
-                var output = await process.StandardOutput.ReadToEndAsync().WaitAsync(cancalToken.Token);
+                var output = await process.StandardOutput.ReadToEndAsync().WaitAsync(cancelToken.Token);
 
-                await process.WaitForExitAsync(cancalToken.Token);
+                await process.WaitForExitAsync(cancelToken.Token);
 
                 // Close
                 process.Close();
